@@ -1,0 +1,14 @@
+namespace tstMEA
+{
+	public class BeamSettings
+	{
+		public double? Energy;
+		
+		public double? BeamCurrent;
+
+		public BeamMode? BeamMode;
+		public BeamSettings()
+		{
+		}
+	}
+}
