@@ -33,7 +33,8 @@ namespace tstMEA
     {
         FilterTypeNone,
         FilterTypeAverage,
-        FilterTypeIntegrate
+        FilterTypeIntegrate,
+        FilterTypeUndefined
     }
     public enum ScanMode
     {

@@ -10,6 +10,7 @@ using AutoFunctionLibrarySem.Interfaces.Settings;
 using AutoFunctionLibrarySem.Interfaces.Types;
 using System.Runtime.Serialization;
 using Common.SimpleImageProcessing;
+using tstMEA;
 
 namespace Plugin.SEM.Autofunctions
 {

@@ -99,7 +99,7 @@ namespace SDBTool
             {
                 BitDepth = s1.ColorDepth,
                 DwellTime = ((Quantity)s1.DwellTime).Value,
-                Filter = s1.Filter,
+                Filter = (tstMEA.FilterType)s1.Filter,
                 LineIntegration = s1.LineIntegration,
                 NumberOfFrames = s1.NumberOfFrames
             };
@@ -111,7 +111,7 @@ namespace SDBTool
                 Y2 = s1.ReducedArea.Bottom
             };
             ret.ScanResolution = new tstMEA.Resolution(s1.ScanResolution.Width, s1.ScanResolution.Height);
-            ret.ScanMode = s1.ScanMode;
+            ret.ScanMode = (tstMEA.ScanMode)s1.ScanMode;
             return ret;
         }
         static ScanSettings Convert(ScanSet s1)
@@ -120,14 +120,14 @@ namespace SDBTool
             {
                 ColorDepth = s1.BitDepth,
                 DwellTime = new Time(s1.DwellTime),
-                Filter = s1.Filter,
+                Filter = (Rendario.Applications.SAL.Imaging.FilterType)s1.Filter,
                 LineIntegration = s1.LineIntegration,
                 NumberOfFrames = s1.NumberOfFrames
             };
             var ra = s1.ReducedArea;
             ret.ReducedArea = new System.Windows.Rect(new System.Windows.Point(ra.X1, ra.Y1), new System.Windows.Point(ra.X2, ra.Y2));
             ret.ScanResolution = new ScanResolution(s1.ScanResolution.Width, s1.ScanResolution.Height);
-            ret.ScanMode = s1.ScanMode;
+            ret.ScanMode = (Rendario.Applications.SAL.ScanMode)s1.ScanMode;
             return ret;
         }
 

@@ -1,6 +1,5 @@
 using AutoFunctionLibrarySem;
 using AutoFunctionLibrarySem.Interfaces;
-using ExcosPNT;
 using Rendario.Applications.Perseus.Plugin.SEM.Autofunctions;
 using Rendario.Applications.SAL;
 using Rendario.Common.Metadata;
@@ -17,6 +16,7 @@ using System.IO;
 using System.Reflection;
 using Excos;
 using Maps.Plugins.Interfaces.Services;
+using tstMEA;
 
 namespace Plugin.SEM.Autofunctions
 {

@@ -86,7 +86,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
             {
                 case StigmatorType.LIBRARY:
                     this.afLibStigmator.Settings.CopyFrom(settings);
-                    this.afLibStigmator.Start(referenceDisplayIndex);
+                    result = (AutofunctionResult)this.afLibStigmator.Start(referenceDisplayIndex);
                     break;
 
                 case StigmatorType.CUSTOM:
@@ -184,7 +184,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
             {
                 samplingStigmatorJob = new TestStigmatorSampling();
 
-                samplingStigmatorJob.SetParameters(afSettings, quad, beamType);
+                samplingStigmatorJob.SetParameters(afSettings, quad, Convert.FromSal(beamType));
                 samplingStigmatorJob.SetDiagnosticsDir(Settings.DiagnosticDir);
 
                 result = samplingStigmatorJob.Execute();
@@ -231,7 +231,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
 
                 string diagnosticDir = Settings.DiagnosticDir;
 
-                customStigmator_af.Execute(set, diagnosticDir, beamType, quad);
+                customStigmator_af.Execute(set, diagnosticDir, Convert.FromSal(beamType), quad);
 
                 result = AutofunctionResult.OK;
             }

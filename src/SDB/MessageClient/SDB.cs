@@ -662,7 +662,7 @@ namespace SDBTool
         internal static tstMEA.ScanMode GetScanningMode(tstMEA.BeamType beamType)
         {
             ThrowIfBeamNotAvailable(beamType);
-            return Microscope.Beams[beamType.ToSal()].Scanning.ScanMode.Mode;
+            return (tstMEA.ScanMode)Microscope.Beams[beamType.ToSal()].Scanning.ScanMode.Mode;
         }
 
         internal static tstMEA.Resolution GetScanResolution(tstMEA.BeamType beamType)

@@ -104,7 +104,7 @@ namespace Plugin.SEM.Autofunctions.ACB
                 else
                 {
                     this.afLibACB.Settings.CopyFrom(this.Settings);
-                    singleResult = this.afLibACB.Start(i);
+                    singleResult = (SEMIntf.Enums.AutofunctionResult)this.afLibACB.Start(i);
                 }
 
                 switch (singleResult)

@@ -3,27 +3,27 @@ using System.Windows;
 
 namespace SDBTool
 {
-    public class Convert
+    public static class Convert
     {
-        public static BeamType ToSal(tstMEA.BeamType bt)
+        public static BeamType ToSal(this tstMEA.BeamType bt)
         {
             return (BeamType)bt;
         }
-        public static tstMEA.BeamType FromSal(BeamType bt)
+        public static tstMEA.BeamType FromSal(this BeamType bt)
         {
             return (tstMEA.BeamType)bt;
         }
 
-        public static Rendario.Applications.SAL.BeamMode ToSal(tstMEA.BeamMode bm)
+        public static Rendario.Applications.SAL.BeamMode ToSal(this tstMEA.BeamMode bm)
         {
             return (Rendario.Applications.SAL.BeamMode)bm;
         }
 
-        public static Rendario.Applications.SAL.ScanMode ToSal(tstMEA.ScanMode bm)
+        public static Rendario.Applications.SAL.ScanMode ToSal(this tstMEA.ScanMode bm)
         {
             return (Rendario.Applications.SAL.ScanMode)bm;
         }
-        public static Rendario.Applications.SAL.Imaging.FilterType ToSal(tstMEA.FilterType bm)
+        public static Rendario.Applications.SAL.Imaging.FilterType ToSal(this tstMEA.FilterType bm)
         {
             return (Rendario.Applications.SAL.Imaging.FilterType)bm;
         }
@@ -31,11 +31,11 @@ namespace SDBTool
 
     public static class TypeConvertor
     {
-        public static Point ToWindowsPoint(tstMEA.DoubleXY point)
+        public static Point ToWindowsPoint(this tstMEA.DoubleXY point)
         {
             return new Point(point.X, point.Y);
         }
-        public static tstMEA.DoubleXY FromWindowsPoint(Point point)
+        public static tstMEA.DoubleXY FromWindowsPoint(this Point point)
         {
             return new tstMEA.DoubleXY(point.X, point.Y);
         }

@@ -53,7 +53,7 @@ namespace Plugin.SEM.Autofunctions.Focus
             }
             // Autofocus autofunction library
             this.afLibAF.Settings.CopyFrom(this.Settings);
-            SEMIntf.Enums.AutofunctionResult result = this.afLibAF.Start(referenceDisplayIndex);
+            SEMIntf.Enums.AutofunctionResult result = (SEMIntf.Enums.AutofunctionResult)this.afLibAF.Start(referenceDisplayIndex);
             return result;
         }
 

@@ -139,7 +139,7 @@ namespace XTCopied
 			ReducedAreaLimitter.CheckAndFixSquareReducedAreaAndMinimalSize(settings.Resolution, settings.ReducedAreaLocation, "StigmatorOngEtAl", 100);
 			newss.ReducedArea = settings.ReducedAreaLocation;
 
-			squre = TypeConvertor.GetReducedAreaLocationInPixels(settings.ReducedAreaLocation, settings.Resolution);
+			squre = tstMEA.TypeConvertor.GetReducedAreaLocationInPixels(settings.ReducedAreaLocation, settings.Resolution);
 			if (squre.Height != squre.Width)
 			{
 				Maps.LoggingService.Log.Warning(this, string.Format("!!StigmatorOngEtAl - Acquisition area has to be square, now it is {0}x{1}\r\nPlease, modify the area.", squre.Width, squre.Height));
