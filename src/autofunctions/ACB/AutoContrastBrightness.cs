@@ -248,7 +248,7 @@ namespace Plugin.SEM.Autofunctions.ACB
                 width = 1.0;
                 height = 1.0;
             }
-            return new ReducedAreaLocation(left, top, width, height);
+            return new ReducedAreaLocation(left, top, left + width, top + height);
         }
 
         /// <summary>
