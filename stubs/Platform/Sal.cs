@@ -358,7 +358,7 @@ namespace Rendario.Applications.SAL.OptionalDevices
 
     public class Slicer : ISlicer
     {
-        public bool IsAvailable => true;
+        public bool IsAvailable { get; set; } = true;
         public SlicerKnife Knife { get; } = new SlicerKnife();
         public SlicerFeed Feed { get; } = new SlicerFeed();
     }
@@ -368,18 +368,18 @@ namespace Rendario.Applications.SAL.OptionalDevices
         public IList<Velocity> AvailableVelocitiesForMove { get; } = new[] { new Velocity(0.5e-3), new Velocity(1e-3), new Velocity(2e-3) };
         public Limits<Length> PositionLimits { get; } = new Limits<Length>(new Length(-5e-3), new Length(5e-3));
         public Length Position { get; private set; } = new Length(0);
-        public Velocity LastVelocity { get; private set; } = new Velocity(1e-3);
+        private Velocity lastVelocity = new Velocity(1e-3);
 
         public void Move(Length distance)
         {
-            MoveWithDesiredVelocity(distance, LastVelocity);
+            MoveWithDesiredVelocity(distance, lastVelocity);
         }
 
         public void MoveWithDesiredVelocity(Length distance, Velocity velocity)
         {
             double p = System.Math.Max(PositionLimits.Min, System.Math.Min(PositionLimits.Max, Position + distance));
             Position = new Length(p);
-            LastVelocity = velocity;
+            lastVelocity = velocity;
         }
     }
 
