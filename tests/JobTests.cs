@@ -187,14 +187,15 @@ namespace Perseus.Plugin.SEM.Autofunctions.Tests
     public class FocusTests
     {
         [Theory]
-        [InlineData(AutoFunctionsFocusOption.FocusCalibrationOff)]
-        [InlineData(AutoFunctionsFocusOption.Off)]
-        public void ServerAndLibraryFocusBringTheWorkingDistanceNearer(AutoFunctionsFocusOption mode)
+        [InlineData("AutoFocus_VolumeScope", AutoFunctionsFocusOption.FocusCalibrationOff)]
+        [InlineData("AutoFocus_VolumeScope", AutoFunctionsFocusOption.Off)]
+        [InlineData("AutoFocus_Maps", AutoFunctionsFocusOption.Off)]
+        public void ServerAndLibraryFocusBringTheWorkingDistanceNearer(string className, AutoFunctionsFocusOption mode)
         {
             var rig = new Rig();
             double before = rig.DefocusError;
 
-            var result = Rig.Run(rig.Create(AutofunctionsHelper.focusInfo.ClassName, new AutoFocusSettings { CurrentAutoFunctionsFocusMode = mode }), 1);
+            var result = Rig.Run(rig.Create(className, new AutoFocusSettings { CurrentAutoFunctionsFocusMode = mode }), 1);
 
             Assert.Equal(AutofunctionResult.Ok, result);
             Assert.True(rig.DefocusError < before / 1.4, $"{rig.DefocusError} not nearer than {before}");

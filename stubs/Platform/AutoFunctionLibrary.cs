@@ -346,7 +346,8 @@ namespace AutoFunctionLibrarySem
             switch (className)
             {
                 case "AutoContrastBrightness_VolumeScope": return new AutoContrastBrightnessFunction(microscope, connection);
-                case "AutoFocus_VolumeScope": return new AutoFocusFunction(microscope, connection);
+                case "AutoFocus_VolumeScope":
+                case "AutoFocus_Maps": return new AutoFocusFunction(microscope, connection);
                 case "AutoStigmator_OngEtAl": return new AutoStigmatorFunction(microscope, connection);
                 default: return null;
             }
