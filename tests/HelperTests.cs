@@ -108,8 +108,17 @@ namespace Perseus.Plugin.SEM.Autofunctions.Tests
             ImageArea area = tstMEA.TypeConvertor.GetReducedAreaLocationInPixels(new Rect(0.25, 0.5, 0.75, 1), new Resolution(101, 51));
             Assert.Equal((25, 25, 51, 26), (area.X1, area.Y1, area.Width, area.Height));
 
-            Assert.Throws<ArgumentException>(() => ReducedAreaLimitter.CheckAndFixSquareReducedAreaAndMinimalSize(new Resolution(1001, 1001), new Rect(0, 0, 0.05, 0.1), "test"));
-            ReducedAreaLimitter.CheckAndFixSquareReducedAreaAndMinimalSize(new Resolution(1001, 1001), new Rect(0, 0, 0.2, 0.3), "test");
+            var resolution = new Resolution(1001, 1001);
+            var smallNotSquare = new Rect(0, 0, 0.05, 0.1);
+            var smallSquare = new Rect(0, 0, 0.05, 0.05);
+            Assert.Throws<ArgumentException>(() => ReducedAreaLimitter.CheckAndFixSquareReducedAreaAndMinimalSize(resolution, ref smallNotSquare, "test"));
+            Assert.Throws<ArgumentException>(() => ReducedAreaLimitter.CheckAndFixSquareReducedAreaAndMinimalSize(resolution, ref smallSquare, "test"));
+
+            // a large area that is not square is made square in the caller's own rectangle
+            var notSquare = new Rect(0, 0, 0.2, 0.3);
+            ReducedAreaLimitter.CheckAndFixSquareReducedAreaAndMinimalSize(resolution, ref notSquare, "test");
+            ImageArea fixedArea = tstMEA.TypeConvertor.GetReducedAreaLocationInPixels(notSquare, resolution);
+            Assert.Equal((201, 201), (fixedArea.Width, fixedArea.Height));
         }
     }
 

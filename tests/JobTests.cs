@@ -10,6 +10,7 @@ using Plugin.SEM.Autofunctions;
 using Plugin.SEM.Autofunctions.ACB;
 using Plugin.SEM.Autofunctions.Focus;
 using Plugin.SEM.Autofunctions.Stigmator;
+using Plugin.SEM.Infrastructure;
 using Plugin.SEM.Interfaces.Autofunctions.Focus;
 using Plugin.SEM.Interfaces.DataStructures;
 using Plugin.SEM.Interfaces.Enums;
@@ -100,7 +101,7 @@ namespace Perseus.Plugin.SEM.Autofunctions.Tests
             var correction = new BeamShiftXYCorrection(1e-7, 2e-7);
             rig.MoveStage(0.5e-6, 0);
 
-            Assert.Equal(AutofunctionResult.Success, Rig.Run(rig.Create("PositionAlignment", new PositionAlignmentSettings(), 1, correction), 1));
+            Assert.Equal(AutofunctionResult.Failure, Rig.Run(rig.Create("PositionAlignment", new PositionAlignmentSettings(), 1, correction), 1));
             Assert.NotNull(rig.Storage.LoadAligningImage("", "tiles", 1, 20));
             Assert.Equal(AutofunctionResult.Success, Rig.Run(rig.Create("PositionAlignment", new PositionAlignmentSettings { HFWsToUse = new double[0] }, 2, correction), 1));
             Assert.Null(rig.Storage.LoadAligningImage("", "tiles", 2, 20));
@@ -108,6 +109,22 @@ namespace Perseus.Plugin.SEM.Autofunctions.Tests
             var shift = rig.Microscope.Beams.ElectronBeam.BeamShift.TargetValue;
             Assert.Equal((1e-7, 2e-7), (shift.X.Value, shift.Y.Value));
             Assert.Equal((1e-7, 2e-7), (correction.DeltaX, correction.DeltaY));
+        }
+
+        [Fact]
+        public void AbortIsRaisedAfterTheFieldWidthIsRestored()
+        {
+            var rig = new Rig();
+            var settings = new PositionAlignmentSettings { HFWsToUse = new[] { 40e-6 } };
+            Assert.Equal(AutofunctionResult.Success, Rig.Run(rig.Create("PositionAlignment", settings, 0), 1));
+
+            var alignment = rig.Create("PositionAlignment", settings, 1);
+            var alignmentSettings = (PositionAlignmentSettings)alignment.Settings;
+            var save = alignmentSettings.SaveAligningImage;
+            alignmentSettings.SaveAligningImage = (image, prefix, tileset, energy, hfw) => { alignment.Abort(); return save(image, prefix, tileset, energy, hfw); };
+
+            Assert.Throws<AbortException>(() => Rig.Run(alignment, 1));
+            Assert.Equal(20e-6, rig.Microscope.Beams.ElectronBeam.HorizontalFieldWidth.TargetValue.Value, 12);
         }
     }
 
@@ -229,21 +246,77 @@ namespace Perseus.Plugin.SEM.Autofunctions.Tests
         }
 
         [Fact]
-        public void ReducedAreaIsShrunkIntoTheBeamShiftCircleAndCentred()
+        public void ReducedAreaIsShrunkIntoTheBeamShiftCircleAndCentredOnATileset()
         {
             var rig = new Rig();
-            var library = new ScriptedFunction(new AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl.Settings.AutoStigmatorSettings(), AutoFunctionResult.OK);
+            var library = new ScriptedFunction(new AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl.Settings.AutoStigmatorSettings(), AutoFunctionResult.OK, AutoFunctionResult.OK);
             var stigmator = new Stigmator(rig.Microscope, library);
             stigmator.Settings.StigmatorType = StigmatorType.LIBRARY;
             stigmator.Settings.ReducedAreaLocation = new ReducedAreaLocation(0.1, 0.2, 0.35, 0.49);
 
+            // off a tileset the beam is not shifted, so the area stays where it was chosen
             Assert.Equal(AutofunctionResult.Ok, stigmator.Start(1, new List<int> { 1 }, BeamType.Electron, false));
-
             var area = ((IAutoStigmatorSettings)library.Settings).ReducedAreaLocation;
+            Assert.Equal(0.225, (area.Left + area.Right) / 2, 9);
+            Assert.Equal(0.345, (area.Top + area.Bottom) / 2, 9);
+
+            Assert.Equal(AutofunctionResult.Ok, stigmator.Start(1, new List<int> { 1 }, BeamType.Electron, true));
+            area = ((IAutoStigmatorSettings)library.Settings).ReducedAreaLocation;
             Assert.Equal(0.5, (area.Left + area.Right) / 2, 9);
             Assert.Equal(0.5, (area.Top + area.Bottom) / 2, 9);
             Assert.Equal(256 / Math.Sqrt(2), area.Width * 1024, 0);
             Assert.Equal((0.1, 0.35), (stigmator.Settings.ReducedAreaLocation.Left, stigmator.Settings.ReducedAreaLocation.Right));
+        }
+
+        [Fact]
+        public void CompensationIsUndoneOnceOnTheSelectedBeamAndTheRobustResultIsKept()
+        {
+            var rig = new Rig();
+            var beams = rig.Microscope.Beams;
+            beams.ElectronBeam.BeamShift.TargetValue = new Point<Length>(new Length(1e-7), new Length(0));
+            beams[BeamType.Ion].BeamShift.TargetValue = new Point<Length>(new Length(0), new Length(2e-7));
+            var library = new ScriptedFunction(new AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl.Settings.AutoStigmatorSettings(), AutoFunctionResult.OK);
+            var stigmator = new Stigmator(rig.Microscope, library);
+            stigmator.Settings.StigmatorType = StigmatorType.LIBRARY;
+            stigmator.Settings.BeamType = BeamType.Ion;
+
+            Assert.Equal(AutofunctionResult.Ok, stigmator.Start(1, new List<int> { 1 }, BeamType.Ion, false));
+            Assert.Equal((0, 2e-7), (beams[BeamType.Ion].BeamShift.TargetValue.X.Value, beams[BeamType.Ion].BeamShift.TargetValue.Y.Value));
+            Assert.Equal(1e-7, beams.ElectronBeam.BeamShift.TargetValue.X.Value);
+
+            // an area far off the centre of a wide field needs the stage; an abort during the run moves it back once
+            beams.ElectronBeam.HorizontalFieldWidth.TargetValue = new Length(100e-6);
+            Position before = rig.Microscope.Positioning.GetPosition(PositioningCoordinateSystem.Specimen);
+            library = new ScriptedFunction(new AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl.Settings.AutoStigmatorSettings(), AutoFunctionResult.OK)
+            {
+                Results = new[] { new StigmatorOngEtAlResult { Starting_sharpness = 100, Ending_sharpness = 50, NumberOfIterationPerformed = 2, MaxNumberOfIterationPerformed = 6 } },
+            };
+            stigmator = new Stigmator(rig.Microscope, library);
+            library.OnStart = () => stigmator.Abort();
+            stigmator.Settings.StigmatorType = StigmatorType.CUSTOM_ROBUST;
+            stigmator.Settings.ReducedAreaLocation = new ReducedAreaLocation(0.1, 0.1, 0.35, 0.39);
+
+            Assert.Equal(AutofunctionResult.FAILED, stigmator.Start(1, new List<int> { 1 }, BeamType.Electron, true));
+            Position after = rig.Microscope.Positioning.GetPosition(PositioningCoordinateSystem.Specimen);
+            Assert.Equal((before.X.Value, before.Y.Value), (after.X.Value, after.Y.Value));
+        }
+
+        [Fact]
+        public void SamplingAbortedOutsideAConvergenceStopsAsAbortAndRestoresTheScan()
+        {
+            var rig = new Rig();
+            SDBTool.SDB.Initialize(rig.Microscope);
+            var source = rig.Microscope.Imaging.ImageDataSourceManager.GetImageDataSource(BeamType.Electron, 1);
+            var scanBefore = source.ReadCurrentScanSettings();
+            var sampling = new tstMEA.TestStigmatorSampling();
+            sampling.SetParameters(new StigmatorSettings(), 1, tstMEA.BeamType.Electron);
+            sampling.SetDiagnosticsDir(rig.Dir);
+
+            sampling.Abort();
+
+            Assert.Equal(AutofunctionResult.Abort, sampling.Execute());
+            var scanAfter = source.ReadCurrentScanSettings();
+            Assert.Equal((scanBefore.ScanMode, scanBefore.ScanResolution, scanBefore.ReducedArea), (scanAfter.ScanMode, scanAfter.ScanResolution, scanAfter.ReducedArea));
         }
 
         [Fact]
@@ -267,11 +340,25 @@ namespace Perseus.Plugin.SEM.Autofunctions.Tests
         }
 
         [Fact]
+        public void CustomRunOnTheIonBeamStepsAndRestoresOnlyItsWorkingDistance()
+        {
+            var rig = new Rig();
+            var beams = rig.Microscope.Beams;
+            beams[BeamType.Ion].WorkingDistance.TargetValue = new Length(5e-3);
+            var settings = new StigmatorSettings { StigmatorType = StigmatorType.CUSTOM };
+
+            rig.Create(AutofunctionsHelper.stigmatorInfo.ClassName, settings).Start(1, new List<int> { 1 }, BeamType.Ion, false);
+
+            Assert.Equal(5e-3, beams[BeamType.Ion].WorkingDistance.TargetValue.Value, 6);
+            Assert.Equal(4e-3, beams.ElectronBeam.WorkingDistance.TargetValue.Value, 12);
+        }
+
+        [Fact]
         public void ZoomingOutAndInFollowsTheRunResults()
         {
             var rig = new Rig();
             SDBTool.SDB.Initialize(rig.Microscope);
-            var hfw = rig.Microscope.Beams.ElectronBeam.HorizontalFieldWidth;
+            var beam = BeamType.Electron;
             StigmatorOngEtAlResult Run(double start, double end, int iterations) =>
                 new StigmatorOngEtAlResult { Starting_sharpness = start, Ending_sharpness = end, NumberOfIterationPerformed = iterations, MaxNumberOfIterationPerformed = 6 };
             void Zoom(AutofunctionResult expected, double[] expectedFields, params (AutoFunctionResult, StigmatorOngEtAlResult)[] runs)
@@ -280,17 +367,24 @@ namespace Perseus.Plugin.SEM.Autofunctions.Tests
                 var function = new ScriptedFunction(null, runs.Select(r => r.Item1).ToArray())
                 {
                     Results = runs.Select(r => r.Item2).ToArray(),
-                    OnStart = () => fields.Add(hfw.TargetValue / 20e-6),
+                    OnStart = () => fields.Add(rig.Microscope.Beams[beam].HorizontalFieldWidth.TargetValue / 20e-6),
                 };
-                Assert.Equal(expected, new StigmatorZooming().Do_AutoStigmator_OngEtAl_MoreRobustly(function, 1, BeamType.Electron, 5));
+                Assert.Equal(expected, new StigmatorZooming().Do_AutoStigmator_OngEtAl_MoreRobustly(function, 1, beam, 5));
                 Assert.Equal(expectedFields, fields);
-                Assert.Equal(20e-6, hfw.TargetValue.Value, 12);
+                Assert.Equal(20e-6, rig.Microscope.Beams[beam].HorizontalFieldWidth.TargetValue.Value, 12);
             }
 
             Zoom(AutofunctionResult.OK, new[] { 1.0 }, (AutoFunctionResult.OK, Run(100, 150, 2)));
             Zoom(AutofunctionResult.FAILED, new[] { 1.0 }, (AutoFunctionResult.OK, Run(100, 50, 2)));
             Zoom(AutofunctionResult.ABORTED, new[] { 1.0 }, (AutoFunctionResult.ABORTED, Run(100, 100, 2)));
             // no gain at the start: zoom out to twice the field, where it works, then back in
+            Zoom(AutofunctionResult.OK, new[] { 1.0, 2.0, 1.0 },
+                (AutoFunctionResult.OK, Run(100, 100, 6)), (AutoFunctionResult.OK, Run(100, 130, 3)), (AutoFunctionResult.OK, Run(100, 120, 3)));
+            // works at three times the field: zoom in step by step, each step good, back to the start
+            Zoom(AutofunctionResult.OK, new[] { 1.0, 2.0, 3.0, 2.0, 1.0 }, (AutoFunctionResult.OK, Run(100, 100, 6)), (AutoFunctionResult.OK, Run(100, 100, 6)),
+                (AutoFunctionResult.OK, Run(100, 130, 3)), (AutoFunctionResult.OK, Run(100, 120, 3)), (AutoFunctionResult.OK, Run(100, 110, 3)));
+            // the field of the beam asked for is zoomed
+            beam = BeamType.Ion;
             Zoom(AutofunctionResult.OK, new[] { 1.0, 2.0, 1.0 },
                 (AutoFunctionResult.OK, Run(100, 100, 6)), (AutoFunctionResult.OK, Run(100, 130, 3)), (AutoFunctionResult.OK, Run(100, 120, 3)));
         }

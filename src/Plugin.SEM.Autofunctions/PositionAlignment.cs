@@ -32,7 +32,7 @@ namespace Plugin.SEM.Autofunctions
 
         private void LogSettings()
         {
-            string hfvs = string.Join(";", Settings.HFWsToUse.Select(x => string.Format("{0:0.000};", (x * 1000000.0))));
+            string hfvs = string.Join(";", Settings.HFWsToUse.Select(x => string.Format("{0:0.000}", (x * 1000000.0))));
             var sb = new StringBuilder();
             var n = Environment.NewLine;
             sb.Append("Position Alignment Settings: " + n);
@@ -63,17 +63,23 @@ namespace Plugin.SEM.Autofunctions
             Length hfv = Microscope.Beams[beamType].HorizontalFieldWidth.TargetValue;
             ScanSettings scanSettings = ImageDataSource(referenceDisplayIndex, beamType).ReadCurrentScanSettings();
 
-            AutofunctionResult functionResult = AlignPosition(hfv, beamType, referenceDisplayIndex);
-
-            // make sure setting are restored after auto align is done
+            AutofunctionResult functionResult;
             try
             {
-                ImageDataSource(referenceDisplayIndex, beamType).ApplyCurrentScanSettings(scanSettings);
-                Microscope.Beams[beamType].HorizontalFieldWidth.TargetValue = hfv;
+                functionResult = AlignPosition(hfv, beamType, referenceDisplayIndex);
             }
-            catch (Exception e)
+            finally
             {
-                Log.Error(this, "PositionAlignment - restoration of original values failed", e);
+                // make sure setting are restored after auto align is done
+                try
+                {
+                    ImageDataSource(referenceDisplayIndex, beamType).ApplyCurrentScanSettings(scanSettings);
+                    Microscope.Beams[beamType].HorizontalFieldWidth.TargetValue = hfv;
+                }
+                catch (Exception e)
+                {
+                    Log.Error(this, "PositionAlignment - restoration of original values failed", e);
+                }
             }
 
             return functionResult;
@@ -139,6 +145,7 @@ namespace Plugin.SEM.Autofunctions
                         if (referenceAligningImage == null)
                         {
                             Log.Warning(this, $"Unable to retrieve reference image for energy index {Settings.CurrentEnergyIndex} and HFW {targetHfw}, skipping this HFW level");
+                            registrationResults.Add(false);
                             continue;
                         }
 
@@ -170,7 +177,7 @@ namespace Plugin.SEM.Autofunctions
                     else
                         Log.Info(this, "Skipping registration (reference energy)");
                 }
-                catch (Exception e)
+                catch (Exception e) when (!(e is AbortException))
                 {
                     Log.Error(this, $"Error while trying to align position for energy index {Settings.CurrentEnergyIndex} and HFW {targetHfw}", e);
                     registrationResults.Add(false);

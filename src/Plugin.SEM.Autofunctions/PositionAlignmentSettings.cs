@@ -172,6 +172,7 @@ namespace Plugin.SEM.Autofunctions
                 StartPosition = typedSource.StartPosition;
                 InitialCorrection = typedSource.InitialCorrection;
                 ElasticTransformationIsEnabled = typedSource.ElasticTransformationIsEnabled;
+                ElasticTransformationMaxThreshold = typedSource.ElasticTransformationMaxThreshold;
                 UseOnlyReferenceEnergyForStabilization = typedSource.UseOnlyReferenceEnergyForStabilization;
                 PreferRegistrationRobustnessOverSpeed = typedSource.PreferRegistrationRobustnessOverSpeed;
                 MinConfidenceThreshold = typedSource.MinConfidenceThreshold;

@@ -41,6 +41,7 @@ namespace tstMEA
         private StigmatorOngEtAlSettings set;
 
         private ScanSet backup;
+        private ScanSet backupRedAreaScanSettings;
         private ScanSet S;
 
         private RecStig currentBestSample;  // the best one from all samples including spiral sampling
@@ -98,7 +99,7 @@ namespace tstMEA
                 //-------------------------------------------
                 // Preserve settings
                 dataSource = SDB.GetImageDataSource(beamType, quad);
-                var backupRedAreaScanSettings = dataSource.ReadReducedAreaScanSettings(); // settings for the small scan area (for general use it is around the patter that helps to correct)
+                backupRedAreaScanSettings = dataSource.ReadReducedAreaScanSettings(); // settings for the small scan area (for general use it is around the patter that helps to correct)
                 backup = dataSource.ReadCurrentScanSettings();       // settings for the larger scan area (customer settings from SEM, it will be altered)
 
                 double defaultDwellTime = set.DwellTime; // the default value is from the settings but it can be made longer later
@@ -171,9 +172,10 @@ namespace tstMEA
                 dataSource.ApplyCurrentScanSettings(backup);
                 dataSource.ApplyReducedAreaScanSettingsHACKProblemWithPlatformAndSAL(backupRedAreaScanSettings);
             }
-            catch
+            catch (Exception e)
             {
-                result = AutofunctionResult.Exception;
+                Log.Error(this, "Sampling stigmator stopped", e);
+                result = e is AbortException ? AutofunctionResult.Abort : AutofunctionResult.Exception;
                 SwitchSettingsBack();
             }
 
@@ -183,20 +185,13 @@ namespace tstMEA
         public void Abort()
         {
             stopRequest = true;
-            if (custom_af != null)
-            {
-                custom_af.Abort();
-            }           
+            custom_af?.Abort();
         }
 
 
         protected void OnAbort()
         {
-            if (custom_af == null)
-            {
-                return;
-            }
-            custom_af.Abort();
+            custom_af?.Abort();
             throw new AbortException();
         }
 
@@ -313,7 +308,7 @@ namespace tstMEA
             {
                 var item = lstSamples[maxIndex];
                 lstKeySamples.Add(item);
-                Log.Info(this, $"Best from spiral sampling: {item.MakeInfo()},  image: {String.Format("b_{0:D4}.png", maxIndex + 1)}");
+                Log.Info(this, $"Best from spiral sampling: {item.MakeInfo()},  image: {String.Format("b_{0:D4}.png", lstKeySamples.Count)}");
                 return item; // spiral sampling is present
             }
             else
@@ -534,6 +529,7 @@ namespace tstMEA
         private void SwitchSettingsBack()
         {
             dataSource.ApplyCurrentScanSettings(backup);
+            dataSource.ApplyReducedAreaScanSettingsHACKProblemWithPlatformAndSAL(backupRedAreaScanSettings);
             dataSource.StartAcquiring();
         }
     }

@@ -76,7 +76,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
             IReducedAreaLocation ra = this.ComputeReducedAreaMoveAndGetNewOne(runsOnTileset, raOriginal, settings.Resolution);
 
             // in stigmator settings, legacy values are used, but in AF library we prepared for RA drift by abmitting a new floating-point RA
-            if (this.ApplyReducedAreaMoveIfNeeded(true))
+            if (this.ApplyReducedAreaMoveIfNeeded(true) && runsOnTileset)
             {
                 settings.ReducedAreaLocation = ra;
             }
@@ -262,8 +262,6 @@ namespace Plugin.SEM.Autofunctions.Stigmator
                 zoomingStigmator_af = new StigmatorZooming();
 
                 result = zoomingStigmator_af.Do_AutoStigmator_OngEtAl_MoreRobustly(af, quad, beamType, Settings.PercentualToleranceToAvoidOutZooming);
-
-                result = AutofunctionResult.OK;
             }
             catch (AbortException e)
             {
@@ -300,12 +298,12 @@ namespace Plugin.SEM.Autofunctions.Stigmator
             BeamShiftXYCorrection beamShiftPhysicalDims = new BeamShiftXYCorrection(beamShiftScanDims.DeltaX * hfw, beamShiftScanDims.DeltaY * vfw);
 
             // used by "SAMPLING" type of stigmator => operations correct => valuable for diagnostic (no other uses)
-            originalBeamshift = SDB.GetBeamShift(tstMEA.BeamType.Electron);
+            originalBeamshift = SDB.GetBeamShift(Convert.FromSal(this.Settings.BeamType));
             BeamShiftXYCorrection originalBeamShiftOnQuad = new BeamShiftXYCorrection(originalBeamshift.X, originalBeamshift.Y);
             BeamShiftXYCorrection bsOnQuadWithRASet = originalBeamShiftOnQuad + beamShiftPhysicalDims;
 
             // stigmator-functions worked fine with settings on quad
-            double scanRotDeg = SDB.GetScanRotationDeg(tstMEA.BeamType.Electron);
+            double scanRotDeg = SDB.GetScanRotationDeg(Convert.FromSal(this.Settings.BeamType));
             StageXYCorrection stageCorrection = bsOnQuadWithRASet.ToStage(scanRotDeg);
 
             // different cases: first: no RA was moved:
@@ -334,7 +332,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
 
         private bool ApplyReducedAreaMoveIfNeeded(bool apply)
         {
-            DoubleXY beamShiftLimits = SDB.GetBeamShiftLimits(tstMEA.BeamType.Electron);
+            DoubleXY beamShiftLimits = SDB.GetBeamShiftLimits(Convert.FromSal(this.Settings.BeamType));
 
             // NB: Functionality of applying computed beamshift back and forth...
             if (Settings.KeepScanrotation && this.Settings.StigmatorType == StigmatorType.LIBRARY)
@@ -359,6 +357,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
                     if (Math.Abs(neededCompensation.X) > beamShiftLimits.X || Math.Abs(neededCompensation.Y) > beamShiftLimits.Y)
                     {
                         SDB.MoveRelative(-neededCompensation_stage);
+                        this.neededCompensation_stage = new DoubleXY();
 
                         SDB.SetBeamShift(this.originalBeamshift, Convert.FromSal(this.Settings.BeamType));
                     }

@@ -131,11 +131,12 @@ namespace Plugin.SEM.Autofunctions.Stigmator
         {
             this.af = af;
             Log.Info(this, "Starting 'Do_AutoStigmator_OngEtAl_MoreRobustly'");
+            tstMEA.BeamType beam = SDBTool.Convert.FromSal(beamType);
 
-            SDB.GetHFVLimits(out double minHfw, out double maxHfw, tstMEA.BeamType.Electron);
+            SDB.GetHFVLimits(out double minHfw, out double maxHfw, beam);
             double maxHfwLimit = maxHfw;
 
-            double hfw_021212_when_started = SDB.GetHFV(tstMEA.BeamType.Electron);
+            double hfw_021212_when_started = SDB.GetHFV(beam);
 
             double[] hfwMultipliers = new[] { 1.0, 2.0, 3.0, 4.0 };
 
@@ -147,7 +148,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
                 double multiplier = hfwMultipliers[iter - 1];
                 double hfw = Math.Min(maxHfwLimit, multiplier * hfw_021212_when_started);
 
-                SDB.SetHFV(hfw, tstMEA.BeamType.Electron);
+                SDB.SetHFV(hfw, beam);
 
                 Log.Info(this, $"   Running Ongs' stigmator at HFV = {hfw * 1e6:F2} [um]   ({iter}.)");
                 AutoFunctionResult result = af.Start(quad);
@@ -185,7 +186,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
 
                 if (result == AutoFunctionResult.ABORTED)
                 {
-                    SDB.SetHFV(hfw_021212_when_started, tstMEA.BeamType.Electron);
+                    SDB.SetHFV(hfw_021212_when_started, beam);
                     return AutofunctionResult.ABORTED;
                 }
 
@@ -193,7 +194,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
                 {
                     Log.Warning(this, $"        Autofunction is working badly, at HFV = {hfw * 1e6:F2} [um].  Imagequality worse by {record.absDeltaPercent:0.0}%");
                     Log.Error(this, $"          No way to get good result...:(. I'm sorry.");
-                    SDB.SetHFV(hfw_021212_when_started, tstMEA.BeamType.Electron);
+                    SDB.SetHFV(hfw_021212_when_started, beam);
                     return AutofunctionResult.FAILED;
                 }
 
@@ -203,14 +204,14 @@ namespace Plugin.SEM.Autofunctions.Stigmator
             if (iter > hfwMultipliers.Length)
             {
                 Log.Error(this, $"        No way to get good result...:(. I'm sorry.");
-                SDB.SetHFV(hfw_021212_when_started, tstMEA.BeamType.Electron);
+                SDB.SetHFV(hfw_021212_when_started, beam);
                 return AutofunctionResult.FAILED;
             }
 
             if (iter == 1)
             {
                 Log.Info(this, $"        Looks good.");
-                SDB.SetHFV(hfw_021212_when_started, tstMEA.BeamType.Electron);
+                SDB.SetHFV(hfw_021212_when_started, beam);
                 return AutofunctionResult.OK;
             }
 
@@ -223,7 +224,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
                 double multiplier = hfwMultipliers[iter - 1];
                 double hfw = Math.Min(maxHfwLimit, multiplier * hfw_021212_when_started);
 
-                SDB.SetHFV(hfw, tstMEA.BeamType.Electron);
+                SDB.SetHFV(hfw, beam);
 
                 Log.Warning(this, $"   Running Ongs' stigmator at HFV = {hfw * 1e6:F2} [um]   ({iter}.)");
                 AutoFunctionResult result = af.Start(quad);
@@ -239,7 +240,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
                     Log.Info(this, $"      Better quality, improvement by {record.absDeltaPercent:0.0}%. Autofunction stopped in internal iteration {record.numiter}/{record.maxnumiter}");
                     Log.Info(this, $"      Autofunction has good result at HFV = {hfw * 1e6:F2} [um]");
                     Log.Info(this, $"      Continue zooming.");
-                    break;
+                    continue;
                 }
                 else if (result == AutoFunctionResult.OK
                         && record.delta > 0
@@ -260,12 +261,12 @@ namespace Plugin.SEM.Autofunctions.Stigmator
                     }
 
                     Log.Info(this, $"      Continue zooming.");
-                    break;
+                    continue;
                 }
 
                 if (result == AutoFunctionResult.ABORTED)
                 {
-                    SDB.SetHFV(hfw_021212_when_started, tstMEA.BeamType.Electron);
+                    SDB.SetHFV(hfw_021212_when_started, beam);
                     return AutofunctionResult.ABORTED;
                 }
 
@@ -273,7 +274,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
                 {
                     Log.Warning(this, $"        Autofunction is working badly, at HFV = {hfw * 1e6:F2} [um].  Imagequality worse by {record.absDeltaPercent:0.0}%");
                     Log.Error(this, $"          No way to get good result...:(. I'm sorry.");
-                    SDB.SetHFV(hfw_021212_when_started, tstMEA.BeamType.Electron);
+                    SDB.SetHFV(hfw_021212_when_started, beam);
                     return AutofunctionResult.FAILED;
                 }
 

@@ -64,6 +64,10 @@ namespace Plugin.SEM.Autofunctions.Stigmator
         {
             Type = AutofunctionType.EBEAM_STIGMATIZING;
             StigmatorType = source.StigmatorType;
+            DoSpiralSampling = source.DoSpiralSampling;
+            SamplingResolution = source.SamplingResolution;
+            PercentualToleranceToAvoidOutZooming = source.PercentualToleranceToAvoidOutZooming;
+            DiagnosticDir = source.DiagnosticDir;
         }
         #endregion
 

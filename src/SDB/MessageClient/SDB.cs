@@ -122,6 +122,7 @@ namespace SDBTool
             catch (Exception exc)
             {
                 Log.Error(typeof(SDB), "ApplySettings error", exc, nameof(ApplySettings));
+                throw;
             }
 
             sw.Stop();
@@ -161,6 +162,7 @@ namespace SDBTool
             catch (Exception exc)
             {
                 Log.Error(typeof(SDB), "ReadSettings error", exc, nameof(ReadSettings));
+                throw;
             }
 
             sw.Stop();
@@ -544,7 +546,7 @@ namespace SDBTool
             }
             else
             {
-                if (!CanApplyScanInterlacing(new tstMEA.IntXY((int)@out.ReducedAreaRegion.Width, (int)@out.ReducedAreaRegion.Height), @out.DwellTime.Value))
+                if (!CanApplyScanInterlacing(new tstMEA.IntXY((int)(@out.ReducedAreaRegion.Width * @out.ScanResolution.Width), (int)(@out.ReducedAreaRegion.Height * @out.ScanResolution.Height)), @out.DwellTime.Value))
                 {
                     @out.ScanInterlacing = 1;
                 }

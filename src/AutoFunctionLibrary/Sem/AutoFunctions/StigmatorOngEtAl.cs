@@ -85,7 +85,8 @@ namespace XTCopied
 			quadindex = aquadindex;
 
 			DoubleXY originalStig = SDB.GetStigmator(BeamType.Electron);
-			double originalWD = SDB.GetWorkingDistance(BeamType.Electron);
+			double originalWD = SDB.GetWorkingDistance(beamType);
+			this.backup = null;
 
 			try
 			{
@@ -95,21 +96,24 @@ namespace XTCopied
 
 				return FindIdealStigmator(originalStig, originalWD);
 			}
-			catch (Exception)
+			catch (Exception) when (this.backup != null)
 			{
 				this.dataSource.ApplyCurrentScanSettings(this.backup.CurrentScanSettings);
 				SDB.SetLineIntegration(this.backup.LineIntegration, BeamType.Electron);
 				SDB.SetScanRotationDeg(scanrotation_orig_deg, BeamType.Electron);
-				SDB.SetWorkingDistance(originalWD, BeamType.Electron);
+				SDB.SetWorkingDistance(originalWD, beamType);
 				SDB.SetStigmator(originalStig, BeamType.Electron);
 				throw;
 			}
 			finally
 			{
-				this.dataSource.ApplyCurrentScanSettings(this.backup.CurrentScanSettings);
-				this.dataSource.ApplyReducedAreaScanSettingsHACKProblemWithPlatformAndSAL(this.backup.RAScanSettings);
-				SDB.SetLineIntegration(this.backup.LineIntegration, BeamType.Electron);
-				SDB.SetScanRotationDeg(scanrotation_orig_deg, BeamType.Electron);
+				if (this.backup != null)
+				{
+					this.dataSource.ApplyCurrentScanSettings(this.backup.CurrentScanSettings);
+					this.dataSource.ApplyReducedAreaScanSettingsHACKProblemWithPlatformAndSAL(this.backup.RAScanSettings);
+					SDB.SetLineIntegration(this.backup.LineIntegration, BeamType.Electron);
+					SDB.SetScanRotationDeg(scanrotation_orig_deg, BeamType.Electron);
+				}
 			}
 		}
 
@@ -136,7 +140,9 @@ namespace XTCopied
 			newss.BitDepth = settings.BitDepth;
 
 			newss.ScanResolution = new Resolution(settings.Resolution.Width, settings.Resolution.Height);
-			ReducedAreaLimitter.CheckAndFixSquareReducedAreaAndMinimalSize(settings.Resolution, settings.ReducedAreaLocation, "StigmatorOngEtAl", 100);
+			Rect raLocation = settings.ReducedAreaLocation;
+			ReducedAreaLimitter.CheckAndFixSquareReducedAreaAndMinimalSize(settings.Resolution, ref raLocation, "StigmatorOngEtAl", 100);
+			settings.ReducedAreaLocation = raLocation;
 			newss.ReducedArea = settings.ReducedAreaLocation;
 
 			squre = tstMEA.TypeConvertor.GetReducedAreaLocationInPixels(settings.ReducedAreaLocation, settings.Resolution);
@@ -279,7 +285,7 @@ namespace XTCopied
 
 			if (settings.DoWDCorrection)
 			{
-				SDB.SetWorkingDistanceNoDegauss(currWD, BeamType.Electron);
+				SDB.SetWorkingDistanceNoDegauss(currWD, beamType);
 			}
 
 			SetProgress(1.00);
@@ -416,14 +422,14 @@ namespace XTCopied
 			Img overImg = GetImage();
 			SaveDiagnosticsImage(overImg, iteration, "1OF");
 
-			SDB.SetWorkingDistanceNoDegauss(baseWD - wDStep, BeamType.Electron);
+			SDB.SetWorkingDistanceNoDegauss(baseWD - wDStep, beamType);
 			Thread.Sleep(settings.WDSetStabilizationTimeMS);
 
 			Img underImg = GetImage();
 			SaveDiagnosticsImage(underImg, iteration, "1UF");
 
 			// restore previous WD
-			SDB.SetWorkingDistanceNoDegauss(baseWD, BeamType.Electron);
+			SDB.SetWorkingDistanceNoDegauss(baseWD, beamType);
 
 			Img fftOverImg = ComputeFFT(overImg);
 			Img fftUnderImg = ComputeFFT(underImg);

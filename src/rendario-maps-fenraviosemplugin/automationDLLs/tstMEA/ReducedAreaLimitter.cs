@@ -8,13 +8,13 @@ namespace tstMEA
     public class ReducedAreaLimitter
     {
         public static void CheckAndFixSquareReducedAreaAndMinimalSize(
-            Resolution resolution, Rect raLocation, string AutoFunctionName, int squareSizeMinLimit = 100)
+            Resolution resolution, ref Rect raLocation, string AutoFunctionName, int squareSizeMinLimit = 100)
         {
             ImageArea imageArea = TypeConvertor.GetReducedAreaLocationInPixels(raLocation, resolution);
             int s = Math.Min(imageArea.Width, imageArea.Height);
             string MinimalSizeErrorMessage = $"{AutoFunctionName} - Acquisition area has to be square, and at least {squareSizeMinLimit}px x {squareSizeMinLimit}px, now it is {imageArea.Width}x{imageArea.Height}.\r\nPlease, modify the area.";
 
-            if ((s < squareSizeMinLimit) && (imageArea.Width != imageArea.Height))
+            if (s < squareSizeMinLimit)
             {
                 Log.Warning(typeof(ReducedAreaLimitter), AutoFunctionName + MinimalSizeErrorMessage);
                 throw new ArgumentException(MinimalSizeErrorMessage);
