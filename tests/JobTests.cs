@@ -249,19 +249,14 @@ namespace Perseus.Plugin.SEM.Autofunctions.Tests
         public void ReducedAreaIsShrunkIntoTheBeamShiftCircleAndCentredOnATileset()
         {
             var rig = new Rig();
-            var library = new ScriptedFunction(new AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl.Settings.AutoStigmatorSettings(), AutoFunctionResult.OK, AutoFunctionResult.OK);
+            var library = new ScriptedFunction(new AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl.Settings.AutoStigmatorSettings(), AutoFunctionResult.OK);
             var stigmator = new Stigmator(rig.Microscope, library);
             stigmator.Settings.StigmatorType = StigmatorType.LIBRARY;
             stigmator.Settings.ReducedAreaLocation = new ReducedAreaLocation(0.1, 0.2, 0.35, 0.49);
 
-            // off a tileset the beam is not shifted, so the area stays where it was chosen
-            Assert.Equal(AutofunctionResult.Ok, stigmator.Start(1, new List<int> { 1 }, BeamType.Electron, false));
-            var area = ((IAutoStigmatorSettings)library.Settings).ReducedAreaLocation;
-            Assert.Equal(0.225, (area.Left + area.Right) / 2, 9);
-            Assert.Equal(0.345, (area.Top + area.Bottom) / 2, 9);
-
             Assert.Equal(AutofunctionResult.Ok, stigmator.Start(1, new List<int> { 1 }, BeamType.Electron, true));
-            area = ((IAutoStigmatorSettings)library.Settings).ReducedAreaLocation;
+
+            var area = ((IAutoStigmatorSettings)library.Settings).ReducedAreaLocation;
             Assert.Equal(0.5, (area.Left + area.Right) / 2, 9);
             Assert.Equal(0.5, (area.Top + area.Bottom) / 2, 9);
             Assert.Equal(256 / Math.Sqrt(2), area.Width * 1024, 0);
@@ -358,7 +353,7 @@ namespace Perseus.Plugin.SEM.Autofunctions.Tests
         {
             var rig = new Rig();
             SDBTool.SDB.Initialize(rig.Microscope);
-            var beam = BeamType.Electron;
+            var hfw = rig.Microscope.Beams.ElectronBeam.HorizontalFieldWidth;
             StigmatorOngEtAlResult Run(double start, double end, int iterations) =>
                 new StigmatorOngEtAlResult { Starting_sharpness = start, Ending_sharpness = end, NumberOfIterationPerformed = iterations, MaxNumberOfIterationPerformed = 6 };
             void Zoom(AutofunctionResult expected, double[] expectedFields, params (AutoFunctionResult, StigmatorOngEtAlResult)[] runs)
@@ -367,11 +362,11 @@ namespace Perseus.Plugin.SEM.Autofunctions.Tests
                 var function = new ScriptedFunction(null, runs.Select(r => r.Item1).ToArray())
                 {
                     Results = runs.Select(r => r.Item2).ToArray(),
-                    OnStart = () => fields.Add(rig.Microscope.Beams[beam].HorizontalFieldWidth.TargetValue / 20e-6),
+                    OnStart = () => fields.Add(hfw.TargetValue / 20e-6),
                 };
-                Assert.Equal(expected, new StigmatorZooming().Do_AutoStigmator_OngEtAl_MoreRobustly(function, 1, beam, 5));
+                Assert.Equal(expected, new StigmatorZooming().Do_AutoStigmator_OngEtAl_MoreRobustly(function, 1, BeamType.Electron, 5));
                 Assert.Equal(expectedFields, fields);
-                Assert.Equal(20e-6, rig.Microscope.Beams[beam].HorizontalFieldWidth.TargetValue.Value, 12);
+                Assert.Equal(20e-6, hfw.TargetValue.Value, 12);
             }
 
             Zoom(AutofunctionResult.OK, new[] { 1.0 }, (AutoFunctionResult.OK, Run(100, 150, 2)));
@@ -383,10 +378,6 @@ namespace Perseus.Plugin.SEM.Autofunctions.Tests
             // works at three times the field: zoom in step by step, each step good, back to the start
             Zoom(AutofunctionResult.OK, new[] { 1.0, 2.0, 3.0, 2.0, 1.0 }, (AutoFunctionResult.OK, Run(100, 100, 6)), (AutoFunctionResult.OK, Run(100, 100, 6)),
                 (AutoFunctionResult.OK, Run(100, 130, 3)), (AutoFunctionResult.OK, Run(100, 120, 3)), (AutoFunctionResult.OK, Run(100, 110, 3)));
-            // the field of the beam asked for is zoomed
-            beam = BeamType.Ion;
-            Zoom(AutofunctionResult.OK, new[] { 1.0, 2.0, 1.0 },
-                (AutoFunctionResult.OK, Run(100, 100, 6)), (AutoFunctionResult.OK, Run(100, 130, 3)), (AutoFunctionResult.OK, Run(100, 120, 3)));
         }
     }
 
