@@ -131,10 +131,12 @@ namespace Rendario.Applications.SAL
         }
     }
 
-    /// <summary>The microscope server's autofocus: it sets the working distance to the specimen's focus.</summary>
+    /// <summary>The microscope server's autofocus: it sets the working distance to the specimen's focus, unless stopped first.</summary>
     public class ServerAutofocus
     {
         private readonly Microscope microscope;
+        private volatile bool running;
+        private volatile bool stopRequested;
 
         internal ServerAutofocus(Microscope microscope)
         {
@@ -143,7 +145,24 @@ namespace Rendario.Applications.SAL
 
         public void Start(BeamType beamType)
         {
-            microscope.Beams[beamType].WorkingDistance.TargetValue = new Length(microscope.FocusWD);
+            running = true;
+            stopRequested = false;
+            try
+            {
+                Length focus = new Length(microscope.FocusWD);
+                if (!stopRequested)
+                    microscope.Beams[beamType].WorkingDistance.TargetValue = focus;
+            }
+            finally
+            {
+                running = false;
+            }
+        }
+
+        public void Stop(BeamType beamType)
+        {
+            if (running)
+                stopRequested = true;
         }
     }
 

@@ -27,6 +27,10 @@ namespace Plugin.SEM.Autofunctions.Focus
         /// The salMicroscope object.
         /// </summary>
         readonly IMicroscope salMicroscope;
+        /// <summary>
+        /// The beam type the server autofocus was started on.
+        /// </summary>
+        BeamType usedBeamType;
         #endregion
 
         /// <summary>
@@ -48,6 +52,7 @@ namespace Plugin.SEM.Autofunctions.Focus
             if (Settings.CurrentAutoFunctionsFocusMode == SEMIntf.Autofunctions.Focus.AutoFunctionsFocusOption.FocusCalibrationOff)
             {
                 // Autofocus server
+                this.usedBeamType = beamType;
                 this.salMicroscope.AutoFunctions.Autofocus.Start(beamType);
                 return SEMIntf.Enums.AutofunctionResult.Ok;
             }
@@ -60,7 +65,14 @@ namespace Plugin.SEM.Autofunctions.Focus
         /// <inheritdoc />
         public override void Abort()
         {
-            this.afLibAF.Abort();
+            if (Settings.CurrentAutoFunctionsFocusMode == SEMIntf.Autofunctions.Focus.AutoFunctionsFocusOption.FocusCalibrationOff)
+            {
+                this.salMicroscope.AutoFunctions.Autofocus.Stop(this.usedBeamType);
+            }
+            else
+            {
+                this.afLibAF.Abort();
+            }
         }
 
         /// <summary>
