@@ -19,13 +19,13 @@ namespace SDBTool
             return (Rendario.Applications.SAL.BeamMode)bm;
         }
 
-        public static Rendario.Applications.SAL.ScanMode ToSal(this tstMEA.ScanMode bm)
+        public static Rendario.Applications.SAL.ScanMode ToSal(this tstMEA.ScanMode sm)
         {
-            return (Rendario.Applications.SAL.ScanMode)bm;
+            return (Rendario.Applications.SAL.ScanMode)sm;
         }
-        public static Rendario.Applications.SAL.Imaging.FilterType ToSal(this tstMEA.FilterType bm)
+        public static Rendario.Applications.SAL.Imaging.FilterType ToSal(this tstMEA.FilterType ft)
         {
-            return (Rendario.Applications.SAL.Imaging.FilterType)bm;
+            return (Rendario.Applications.SAL.Imaging.FilterType)ft;
         }
     }
 

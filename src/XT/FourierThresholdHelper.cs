@@ -98,20 +98,20 @@ namespace XTCopied
             var ofWidth = fourierImageOF.width;
             var ofHeight = fourierImageOF.height;
 
-            FourierThresholdHelper fMServices = new FourierThresholdHelper(ofWidth, ofHeight, minimumIntensity, maximumIntensity,
+            FourierThresholdHelper thresholdHelper = new FourierThresholdHelper(ofWidth, ofHeight, minimumIntensity, maximumIntensity,
                 swapAxes, swapXPolarity, swapYPolarity);
 
             for (int y = 0; y < ofHeight; y++)
             {
                 for (int x = 0; x < ofWidth; x++)
                 {
-                    fMServices.AddPoint(x, y,
+                    thresholdHelper.AddPoint(x, y,
                         ClampToByte(fourierImageOF.data[y * ofWidth + x]),
                         ClampToByte(fourierImageUF.data[y * ofWidth + x]));
                 }
             }
 
-            return fMServices.ComputeResults();
+            return thresholdHelper.ComputeResults();
         }
 
         private void AddPoint(int x, int y, byte oFValue, byte uFValue)

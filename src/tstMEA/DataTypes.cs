@@ -71,32 +71,32 @@ namespace tstMEA {
 		public List<EnergyLevel> Levels = new List<EnergyLevel>();
 
 		private List<int> MakeCorrectOrderList() {
-			var tmp1 = new List<int>();
+			var order = new List<int>();
 			for (int i = ReferenceIndex; i >= 0; i--) {
-				tmp1.Add(i);
+				order.Add(i);
 			}
 
 			for (int i = ReferenceIndex + 1; i < Levels.Count; i++) {
-				tmp1.Add(i);
+				order.Add(i);
 			}
-			return tmp1;
+			return order;
 		}
 
 		public int GetEnergyIndexFromOrder(int order) {
-			var tmp1 = MakeCorrectOrderList();
+			var orderList = MakeCorrectOrderList();
 			if (order < 0 || order >= Levels.Count)
 				return -1;
-			return tmp1[order];
+			return orderList[order];
 		}
 
 
 		public EnergyLevels Clone() {
-			var tmp1 = new EnergyLevels();
-			tmp1.ReferenceIndex = ReferenceIndex;
-			foreach(var LE in Levels) {
-				tmp1.Levels.Add(LE.Clone());
+			var clone = new EnergyLevels();
+			clone.ReferenceIndex = ReferenceIndex;
+			foreach(var level in Levels) {
+				clone.Levels.Add(level.Clone());
 			}
-			return tmp1;
+			return clone;
 		}
 	}
 

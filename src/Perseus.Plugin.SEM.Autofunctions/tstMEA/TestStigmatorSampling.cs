@@ -240,7 +240,7 @@ namespace tstMEA
 
         private void EvaluateKeySamplesAndSetTheCurrentBestToMicroscope()
         {
-            EvaluateBest1(lstKeySamples); // one should be the best and spiral sampling is not evaluated together
+            EvaluateSharpness(lstKeySamples); // one should be the best and spiral sampling is not evaluated together
             int maxIndex = FindBestIndex(lstKeySamples);
             if (maxIndex >= 0)
             {
@@ -302,7 +302,7 @@ namespace tstMEA
             lstSamples = new List<RecStig>();
             SampleStigmatorSpiral();
 
-            EvaluateBest1(lstSamples);
+            EvaluateSharpness(lstSamples);
             int maxIndex = FindBestIndex(lstSamples);
             if (maxIndex >= 0)
             {
@@ -408,7 +408,7 @@ namespace tstMEA
         }
 
 
-        private static void EvaluateBest1(List<RecStig> lstRec)
+        private static void EvaluateSharpness(List<RecStig> lstRec)
         {
             Log.Info(typeof(TestStigmatorSampling), $"Start evaluation:  NumRecords={lstRec.Count}");
             foreach (var rec in lstRec)

@@ -283,12 +283,12 @@ namespace Plugin.SEM.Autofunctions.Stigmator
 
         private IReducedAreaLocation ComputeReducedAreaMoveAndGetNewOne(
             bool runsOnTileset,
-            IReducedAreaLocation rectOTX,
+            IReducedAreaLocation reducedArea,
             IImageResolution resolution)
         {
             Pair<double> targetRAPos = new Pair<double>(
-                                            (rectOTX.Right - rectOTX.Left) / 2 + rectOTX.Left,
-                                            (rectOTX.Bottom - rectOTX.Top) / 2 + rectOTX.Top);
+                                            (reducedArea.Right - reducedArea.Left) / 2 + reducedArea.Left,
+                                            (reducedArea.Bottom - reducedArea.Top) / 2 + reducedArea.Top);
 
             double hfw = SDB.GetHFV(Convert.FromSal(this.Settings.BeamType));
             double vfw = hfw / resolution.Width * resolution.Height;
@@ -324,10 +324,10 @@ namespace Plugin.SEM.Autofunctions.Stigmator
 
             // it returns "fresh new" Left, Right, Top, Bottom
             return new AutoFunctionLibrarySem.Infrastructure.Structures.ReducedAreaLocation(
-                rectOTX.Left + newSpeedySettings.X,
-                rectOTX.Top + newSpeedySettings.Y,
-                rectOTX.Right + newSpeedySettings.X,
-                rectOTX.Bottom + newSpeedySettings.Y);
+                reducedArea.Left + newSpeedySettings.X,
+                reducedArea.Top + newSpeedySettings.Y,
+                reducedArea.Right + newSpeedySettings.X,
+                reducedArea.Bottom + newSpeedySettings.Y);
         }
 
         private bool ApplyReducedAreaMoveIfNeeded(bool apply)

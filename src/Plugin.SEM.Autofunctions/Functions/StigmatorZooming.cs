@@ -42,7 +42,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
         /// </param>
         /// <returns>
         /// </returns>
-        private AutoFunctionResult SimulateBadResult1(AutoFunctionResult result, int iter, int len)
+        private AutoFunctionResult SimulateBadResultOnZoomOut(AutoFunctionResult result, int iter, int len)
         {
             if (!this.simulateBadResultsOfStigmatorAF)
             {
@@ -71,7 +71,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
         /// </param>
         /// <returns>
         /// </returns>
-        private AutoFunctionResult SimulateBadResult2(AutoFunctionResult result, int iter, int len)
+        private AutoFunctionResult SimulateBadResultOnZoomIn(AutoFunctionResult result, int iter, int len)
         {
             if (!this.simulateBadResultsOfStigmatorAF)
             {
@@ -136,7 +136,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
             SDB.GetHFVLimits(out double minHfw, out double maxHfw, beam);
             double maxHfwLimit = maxHfw;
 
-            double hfw_021212_when_started = SDB.GetHFV(beam);
+            double hfwWhenStarted = SDB.GetHFV(beam);
 
             double[] hfwMultipliers = new[] { 1.0, 2.0, 3.0, 4.0 };
 
@@ -146,14 +146,14 @@ namespace Plugin.SEM.Autofunctions.Stigmator
                 string hfw_str = $"Azoomout_{iter}";
 
                 double multiplier = hfwMultipliers[iter - 1];
-                double hfw = Math.Min(maxHfwLimit, multiplier * hfw_021212_when_started);
+                double hfw = Math.Min(maxHfwLimit, multiplier * hfwWhenStarted);
 
                 SDB.SetHFV(hfw, beam);
 
                 Log.Info(this, $"   Running Ongs' stigmator at HFV = {hfw * 1e6:F2} [um]   ({iter}.)");
                 AutoFunctionResult result = af.Start(quad);
                 RecordAboutRun record = this.GetRecordAboutRun(af);
-                result = this.SimulateBadResult1(result, iter, hfwMultipliers.Length);
+                result = this.SimulateBadResultOnZoomOut(result, iter, hfwMultipliers.Length);
 
                 if (result == AutoFunctionResult.OK
                     && record.delta > 0
@@ -186,7 +186,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
 
                 if (result == AutoFunctionResult.ABORTED)
                 {
-                    SDB.SetHFV(hfw_021212_when_started, beam);
+                    SDB.SetHFV(hfwWhenStarted, beam);
                     return AutofunctionResult.ABORTED;
                 }
 
@@ -194,7 +194,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
                 {
                     Log.Warning(this, $"        Autofunction is working badly, at HFV = {hfw * 1e6:F2} [um].  Imagequality worse by {record.absDeltaPercent:0.0}%");
                     Log.Error(this, $"          No way to get good result...:(. I'm sorry.");
-                    SDB.SetHFV(hfw_021212_when_started, beam);
+                    SDB.SetHFV(hfwWhenStarted, beam);
                     return AutofunctionResult.FAILED;
                 }
 
@@ -204,14 +204,14 @@ namespace Plugin.SEM.Autofunctions.Stigmator
             if (iter > hfwMultipliers.Length)
             {
                 Log.Error(this, $"        No way to get good result...:(. I'm sorry.");
-                SDB.SetHFV(hfw_021212_when_started, beam);
+                SDB.SetHFV(hfwWhenStarted, beam);
                 return AutofunctionResult.FAILED;
             }
 
             if (iter == 1)
             {
                 Log.Info(this, $"        Looks good.");
-                SDB.SetHFV(hfw_021212_when_started, beam);
+                SDB.SetHFV(hfwWhenStarted, beam);
                 return AutofunctionResult.OK;
             }
 
@@ -222,7 +222,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
                 string hfw_str = $"Bzoomin_{iter}";
 
                 double multiplier = hfwMultipliers[iter - 1];
-                double hfw = Math.Min(maxHfwLimit, multiplier * hfw_021212_when_started);
+                double hfw = Math.Min(maxHfwLimit, multiplier * hfwWhenStarted);
 
                 SDB.SetHFV(hfw, beam);
 
@@ -230,7 +230,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
                 AutoFunctionResult result = af.Start(quad);
                 RecordAboutRun record = this.GetRecordAboutRun(af);
 
-                result = this.SimulateBadResult2(result, iter, hfwMultipliers.Length);
+                result = this.SimulateBadResultOnZoomIn(result, iter, hfwMultipliers.Length);
 
                 if (result == AutoFunctionResult.OK
                    && record.delta > 0
@@ -266,7 +266,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
 
                 if (result == AutoFunctionResult.ABORTED)
                 {
-                    SDB.SetHFV(hfw_021212_when_started, beam);
+                    SDB.SetHFV(hfwWhenStarted, beam);
                     return AutofunctionResult.ABORTED;
                 }
 
@@ -274,7 +274,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
                 {
                     Log.Warning(this, $"        Autofunction is working badly, at HFV = {hfw * 1e6:F2} [um].  Imagequality worse by {record.absDeltaPercent:0.0}%");
                     Log.Error(this, $"          No way to get good result...:(. I'm sorry.");
-                    SDB.SetHFV(hfw_021212_when_started, beam);
+                    SDB.SetHFV(hfwWhenStarted, beam);
                     return AutofunctionResult.FAILED;
                 }
 

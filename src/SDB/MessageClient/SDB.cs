@@ -313,8 +313,8 @@ namespace SDBTool
         internal static void SetBeamShift(tstMEA.DoubleXY value, tstMEA.BeamType beamType = tstMEA.BeamType.Electron)
         {
             ThrowIfBeamNotAvailable(beamType);
-            var angle = new Point<Length>(new Length(value.X), new Length(value.Y));
-            Microscope.Beams[beamType.ToSal()].BeamShift.TargetValue = angle;
+            var shift = new Point<Length>(new Length(value.X), new Length(value.Y));
+            Microscope.Beams[beamType.ToSal()].BeamShift.TargetValue = shift;
         }
 
         internal static tstMEA.DoubleXY GetBeamShift(tstMEA.BeamType beamType = tstMEA.BeamType.Electron)
@@ -427,7 +427,7 @@ namespace SDBTool
             tstMEA.AQSetting set = desiredSettings.MakeCopy();
             set.FillMissingParametersSmartly();
 
-            var @out = new ImageGrabSettings();
+            var grabSettings = new ImageGrabSettings();
             
             ScanResolution resolution = SelectClosestBiggerResolution(set.Resolution.X, set.Resolution.Y);
             if (resolution.Width == 0 || resolution.Height == 0)
@@ -435,43 +435,43 @@ namespace SDBTool
 
             /* ### 2. Apply Reduced Frame ### */
 
-            tstMEA.DoubleXY size_of_reduced_area = ComputeCorrectSizeOfReducedArea(set, @out, resolution);
+            tstMEA.DoubleXY size_of_reduced_area = ComputeCorrectSizeOfReducedArea(set, grabSettings, resolution);
             hfw = size_of_reduced_area.X;
             vfv = size_of_reduced_area.Y;
 
-            @out.ScanResolution = resolution;
+            grabSettings.ScanResolution = resolution;
             /* ### 3. apply average of frames ### */
             if (set.LineIntegration > 0)
-                @out.LineIntegration = set.LineIntegration;
-            @out.NumberOfFrames = set.NumberOfFrames;
-            @out.DwellTime = new Time(set.DwellTime);
+                grabSettings.LineIntegration = set.LineIntegration;
+            grabSettings.NumberOfFrames = set.NumberOfFrames;
+            grabSettings.DwellTime = new Time(set.DwellTime);
             if (set.DriftCorrected)
             {
-                @out.DciStrategy = DciStrategy.SpecialScan;
-                @out.DriftCorrectionSettings = new DriftCorrectionSettings();
+                grabSettings.DciStrategy = DciStrategy.SpecialScan;
+                grabSettings.DriftCorrectionSettings = new DriftCorrectionSettings();
             }
             else
-                @out.DciStrategy = DciStrategy.FullFrame;
+                grabSettings.DciStrategy = DciStrategy.FullFrame;
             if (IsBigSnapshotResolution(resolution))
             {
                 /* when we grab real big snapshot resolution like 8k we need to settle for lower requirements */
-                @out.ColorDepth = 8;
-                @out.ScanInterlacing = 1;
+                grabSettings.ColorDepth = 8;
+                grabSettings.ScanInterlacing = 1;
             }
             else
             {
                 if (set.ScanInterlacing > 0)
-                    @out.ScanInterlacing = set.ScanInterlacing;
-                @out.ColorDepth = set.BitDepth;
+                    grabSettings.ScanInterlacing = set.ScanInterlacing;
+                grabSettings.ColorDepth = set.BitDepth;
             }
-            FixScanInterlacingIfNeeded(@out);
+            FixScanInterlacingIfNeeded(grabSettings);
            
 
-            return @out;
+            return grabSettings;
            
         }
 
-        private static tstMEA.DoubleXY ComputeCorrectSizeOfReducedArea(tstMEA.AQSetting set, ImageGrabSettings @out, ScanResolution resolution)
+        private static tstMEA.DoubleXY ComputeCorrectSizeOfReducedArea(tstMEA.AQSetting set, ImageGrabSettings grabSettings, ScanResolution resolution)
         {
             
             int desiredWidth = set.Resolution.X;
@@ -498,7 +498,7 @@ namespace SDBTool
                 /* This is probably used for the scanning of the whole chip on the first hardware version */
                 Point start = new Point(set.ReducedArea.Value.X1, set.ReducedArea.Value.Y1);
                 Point end = new Point(set.ReducedArea.Value.X2, set.ReducedArea.Value.Y2);
-                @out.ReducedAreaRegion = new System.Windows.Rect(start, end);
+                grabSettings.ReducedAreaRegion = new System.Windows.Rect(start, end);
             }
             else
             {
@@ -527,28 +527,28 @@ namespace SDBTool
                     endx = Clamp01(endx);
                     endy = Clamp01(endy);
 
-                    @out.ReducedAreaRegion =
+                    grabSettings.ReducedAreaRegion =
                         new System.Windows.Rect(new Point(startx, starty), new Point(endx, endy));
                 }
             }
             return new tstMEA.DoubleXY(reducedFovx, reducedFovy);
         }
 
-        private static void FixScanInterlacingIfNeeded(ImageGrabSettings @out)
+        private static void FixScanInterlacingIfNeeded(ImageGrabSettings grabSettings)
         {
-            if (@out.ReducedAreaRegion.IsEmpty)
+            if (grabSettings.ReducedAreaRegion.IsEmpty)
             {
-                if (!CanApplyScanInterlacing(new tstMEA.IntXY(@out.ScanResolution.Width, @out.ScanResolution.Height),
-                                             @out.DwellTime.Value))
+                if (!CanApplyScanInterlacing(new tstMEA.IntXY(grabSettings.ScanResolution.Width, grabSettings.ScanResolution.Height),
+                                             grabSettings.DwellTime.Value))
                 {
-                    @out.ScanInterlacing = 1;
+                    grabSettings.ScanInterlacing = 1;
                 }
             }
             else
             {
-                if (!CanApplyScanInterlacing(new tstMEA.IntXY((int)(@out.ReducedAreaRegion.Width * @out.ScanResolution.Width), (int)(@out.ReducedAreaRegion.Height * @out.ScanResolution.Height)), @out.DwellTime.Value))
+                if (!CanApplyScanInterlacing(new tstMEA.IntXY((int)(grabSettings.ReducedAreaRegion.Width * grabSettings.ScanResolution.Width), (int)(grabSettings.ReducedAreaRegion.Height * grabSettings.ScanResolution.Height)), grabSettings.DwellTime.Value))
                 {
-                    @out.ScanInterlacing = 1;
+                    grabSettings.ScanInterlacing = 1;
                 }
             }
         }
@@ -580,7 +580,7 @@ namespace SDBTool
 
         internal static ScanResolution SelectClosestBiggerResolution(int resx, int resy)
         {
-            ScanResolution out_1 = ScanResolution.NULL;
+            ScanResolution best = ScanResolution.NULL;
             int bestDistance = int.MaxValue;
             foreach (ScanResolution r in res_supported)
             {
@@ -590,11 +590,11 @@ namespace SDBTool
                     if (dist < bestDistance)
                     {
                         bestDistance = dist;
-                        out_1 = r;
+                        best = r;
                     }
                 }
             }
-            return out_1;
+            return best;
         }
 
         internal static bool IsBigSnapshotResolution(ScanResolution r)

@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 
 using Plugin.SEM.Interfaces;
-using Vector = System.Windows.Media.Matrix;
+using Matrix = System.Windows.Media.Matrix;
 
 namespace Plugin.SEM.Autofunctions.Focus
 {
@@ -73,7 +73,7 @@ namespace Plugin.SEM.Autofunctions.Focus
         public double GetZ(Pair<double> position, double rotationDegress)
         {
             double rZ = rotationDegress - this.planeRDegrees;
-            System.Windows.Media.Matrix m = Vector.Identity;
+            Matrix m = Matrix.Identity;
             m.Rotate(rZ);
             Point posP = new Point(position.X, position.Y);
             posP = m.Transform(posP);

@@ -22,7 +22,7 @@ namespace XTCopied
 
 		StigmatorOngEtAlSettings settings;
 
-		private ImageArea squre;
+		private ImageArea square;
 		private IImgSource dataSource;
 		private string diagnosticsDir;
 		private OldSettings backup;
@@ -145,10 +145,10 @@ namespace XTCopied
 			settings.ReducedAreaLocation = raLocation;
 			newss.ReducedArea = settings.ReducedAreaLocation;
 
-			squre = tstMEA.TypeConvertor.GetReducedAreaLocationInPixels(settings.ReducedAreaLocation, settings.Resolution);
-			if (squre.Height != squre.Width)
+			square = tstMEA.TypeConvertor.GetReducedAreaLocationInPixels(settings.ReducedAreaLocation, settings.Resolution);
+			if (square.Height != square.Width)
 			{
-				Maps.LoggingService.Log.Warning(this, string.Format("!!StigmatorOngEtAl - Acquisition area has to be square, now it is {0}x{1}\r\nPlease, modify the area.", squre.Width, squre.Height));
+				Maps.LoggingService.Log.Warning(this, string.Format("!!StigmatorOngEtAl - Acquisition area has to be square, now it is {0}x{1}\r\nPlease, modify the area.", square.Width, square.Height));
 			}
 			{
 				this.dataSource.ApplyCurrentScanSettings(newss);
@@ -503,7 +503,7 @@ namespace XTCopied
 		private Img GetImage()
 		{
 			this.dataSource.RestartScan();
-			return this.dataSource.GetSEMImagePart(squre, 1, 10.0, 8);
+			return this.dataSource.GetSEMImagePart(square, 1, 10.0, 8);
 		}
 
 		#endregion
