@@ -131,7 +131,7 @@ namespace Plugin.SEM.Autofunctions
             DoNotUseLowerHFWs = true;
             GaussBlur = 3;
             RegistrationMethodDifferenceThreshold = 0.02d;
-            RegistrationReferencePixelSize = 5.3000000000000005E-08;
+            RegistrationReferencePixelSize = 53 * 1E-9;
             ElasticTransformationMaxThreshold = 0.04d;
             MaxInterRegistrationDifference = 0.003d;
             PixelToLengthCompensationRatio = new DoublePair(1, 1);

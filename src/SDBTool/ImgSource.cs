@@ -61,8 +61,7 @@ namespace SDBTool
                     GetImageValidation.AfterAcquisitionAmount,
                     frameCount,
                     timeOut, bits));
-            var cimg = img.SubImage(rect);
-            return cimg;
+            return img.SubImage(rect);
         }
 
 
@@ -98,7 +97,7 @@ namespace SDBTool
             var ret = new ScanSet
             {
                 BitDepth = s1.ColorDepth,
-                DwellTime = ((Quantity)s1.DwellTime).Value,
+                DwellTime = s1.DwellTime.Value,
                 Filter = (tstMEA.FilterType)s1.Filter,
                 LineIntegration = s1.LineIntegration,
                 NumberOfFrames = s1.NumberOfFrames

@@ -27,8 +27,8 @@ namespace tstMEA
                 int ty1 = (int)((resolution.Height - 1) * raLocation.Y1);
                 double rx1 = raLocation.X1;
                 double ry1 = raLocation.Y1;
-                double rx2 = (double)(tx1 + s - 1) / (double)(resolution.Width - 1);
-                double ry2 = (double)(ty1 + s - 1) / (double)(resolution.Height - 1);
+                double rx2 = (double)(tx1 + s - 1) / (resolution.Width - 1);
+                double ry2 = (double)(ty1 + s - 1) / (resolution.Height - 1);
                 raLocation.Set(rx1, ry1, rx2, ry2);
             }
         }

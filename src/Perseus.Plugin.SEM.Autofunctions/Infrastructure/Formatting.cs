@@ -15,22 +15,22 @@ namespace Plugin.SEM.Autofunctions
             }
 
             if (value >= 1)
-                return Utils.DoublesAreCloseEnough(0, (value - (int) value)) ? String.Format("{0}{1:0}{2}", prefix, value, "\u0020m")
-                                                                             : String.Format("{0}{1:0.000000000}{2}", prefix, value, "\u0020m");
+                return Utils.DoublesAreCloseEnough(0, (value - (int) value)) ? String.Format("{0}{1:0}{2}", prefix, value, " m")
+                                                                             : String.Format("{0}{1:0.000000000}{2}", prefix, value, " m");
             if (value >= 0.001)
             {
                 double tmp = value * 1000;
-                return Utils.DoublesAreCloseEnough(0, (tmp - (int) tmp)) ? String.Format("{0}{1:0}{2}", prefix, tmp, "\u0020mm")
-                                                                        : String.Format("{0}{1:0.000000}{2}", prefix, tmp, "\u0020mm");
+                return Utils.DoublesAreCloseEnough(0, (tmp - (int) tmp)) ? String.Format("{0}{1:0}{2}", prefix, tmp, " mm")
+                                                                        : String.Format("{0}{1:0.000000}{2}", prefix, tmp, " mm");
             }
 
             if (value >= 0.000001)
             {
                 double tmp = value * 1000000;
-                return Utils.DoublesAreCloseEnough(0, (tmp - (int) tmp)) ? String.Format("{0}{1:0}{2}", prefix, tmp, "\u0020µm")
-                                                                        : String.Format("{0}{1:0.000}{2}", prefix, tmp, "\u0020µm");
+                return Utils.DoublesAreCloseEnough(0, (tmp - (int) tmp)) ? String.Format("{0}{1:0}{2}", prefix, tmp, " µm")
+                                                                        : String.Format("{0}{1:0.000}{2}", prefix, tmp, " µm");
             }
-            return String.Format("{0}{1:0}{2}", prefix, value * 1000000000, "\u0020nm");
+            return String.Format("{0}{1:0}{2}", prefix, value * 1000000000, " nm");
         }
     }
 }

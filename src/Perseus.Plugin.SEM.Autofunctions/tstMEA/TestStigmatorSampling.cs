@@ -1,4 +1,3 @@
-using AutoFunctionLibrarySem.Interfaces.Settings;
 using Common.SimpleImageProcessing;
 using Rendario.Common.Metadata;
 using Maps.LoggingService;
@@ -57,8 +56,8 @@ namespace tstMEA
             {
                 Resolution = new Resolution(par.Resolution.Width, par.Resolution.Height),
                 DwellTime = par.DwellTime,
-                LineIntegration = ((IAutoStigmatorSettings)par).LineIntegration,
-                FrameCount = ((IAutoStigmatorSettings)par).FrameCount,
+                LineIntegration = par.LineIntegration,
+                FrameCount = par.FrameCount,
                 ReducedAreaLocation = new Rect(par.ReducedAreaLocation.Left, par.ReducedAreaLocation.Top, par.ReducedAreaLocation.Right, par.ReducedAreaLocation.Bottom),
             };
             FixSettingsForSimulation();
@@ -258,7 +257,7 @@ namespace tstMEA
 
         private Img GrabPartImg()
         {
-            return dataSource.GetSEMImagePart(square, 1, 10, 8);
+            return dataSource.GetSEMImagePart(square, 1, 10, bits);
         }
 
         private Bitmap GrabPart()

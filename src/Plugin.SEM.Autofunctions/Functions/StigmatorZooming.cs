@@ -134,7 +134,6 @@ namespace Plugin.SEM.Autofunctions.Stigmator
             tstMEA.BeamType beam = SDBTool.Convert.FromSal(beamType);
 
             SDB.GetHFVLimits(out double minHfw, out double maxHfw, beam);
-            double maxHfwLimit = maxHfw;
 
             double hfwWhenStarted = SDB.GetHFV(beam);
 
@@ -143,10 +142,8 @@ namespace Plugin.SEM.Autofunctions.Stigmator
             int iter = 1;
             for (iter = 1; iter <= hfwMultipliers.Length; ++iter)
             {
-                string hfw_str = $"Azoomout_{iter}";
-
                 double multiplier = hfwMultipliers[iter - 1];
-                double hfw = Math.Min(maxHfwLimit, multiplier * hfwWhenStarted);
+                double hfw = Math.Min(maxHfw, multiplier * hfwWhenStarted);
 
                 SDB.SetHFV(hfw, beam);
 
@@ -219,10 +216,8 @@ namespace Plugin.SEM.Autofunctions.Stigmator
 
             for (; iter >= 1; iter--)
             {
-                string hfw_str = $"Bzoomin_{iter}";
-
                 double multiplier = hfwMultipliers[iter - 1];
-                double hfw = Math.Min(maxHfwLimit, multiplier * hfwWhenStarted);
+                double hfw = Math.Min(maxHfw, multiplier * hfwWhenStarted);
 
                 SDB.SetHFV(hfw, beam);
 

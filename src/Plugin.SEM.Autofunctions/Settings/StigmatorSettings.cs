@@ -12,8 +12,6 @@ namespace Plugin.SEM.Autofunctions.Stigmator
     using Plugin.SEM.Interfaces.Enums;
     using Plugin.SEM.Plugins;
 
-    using AF_IDataContract = AutoFunctionLibrarySem.Interfaces.Settings.IAutoStigmatorSettings;
-
     public class StigmatorSettings
         : AutoStigmatorSettings, IStigmatorSettings
     {
@@ -60,7 +58,7 @@ namespace Plugin.SEM.Autofunctions.Stigmator
         }
 
         public StigmatorSettings(IStigmatorSettings source)
-            : base((AF_IDataContract)source)
+            : base(source)
         {
             Type = AutofunctionType.EBEAM_STIGMATIZING;
             StigmatorType = source.StigmatorType;

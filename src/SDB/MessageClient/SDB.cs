@@ -106,8 +106,7 @@ namespace SDBTool
                 if (S.StigmatorCenteringY.HasValue) Alignments.ElectronOpticsAlignment.CorrUIStigUpperY.TargetValue = S.StigmatorCenteringY.Value.ToWindowsPoint();
                 if (S.Stigmator.HasValue) Microscope.Beams[BeamType.Electron].Stigmator.TargetValue = new Point<Voltage>(new Voltage(S.Stigmator.Value.X), new Voltage(S.Stigmator.Value.Y));
 
-                int det_i = quad;
-                Detector det = Microscope.Imaging.DetectorManager.GetAttachedDetector(beam, det_i);
+                Detector det = Microscope.Imaging.DetectorManager.GetAttachedDetector(beam, quad);
                
                 if (S.DetMode != null)
                     det.Detectormode = (DetectorMode)Enum.Parse(typeof(DetectorMode), S.DetMode);
@@ -117,7 +116,7 @@ namespace SDBTool
                     det.Gain = S.Contrast.Value;
                 if (S.Brightness.HasValue)
                     det.Offset = S.Brightness.Value;
-                Microscope.Imaging.DetectorManager.SetDetector(beam, det, det_i);
+                Microscope.Imaging.DetectorManager.SetDetector(beam, det, quad);
             }
             catch (Exception exc)
             {

@@ -65,7 +65,7 @@ namespace Plugin.SEM.Autofunctions.ACB
         /// <summary>
         /// Initializes a new instance of the <see cref="AutoContrastBrightnessSettings" /> class.
         /// </summary>
-        public AutoContrastBrightnessSettings(PIntf.IAutoContrastBrightnessSettings source) : base((ACBS.IAutoContrastBrightnessSettings)source)
+        public AutoContrastBrightnessSettings(PIntf.IAutoContrastBrightnessSettings source) : base(source)
         {
             this.Type = PIntf.Enums.AutofunctionType.AutoContrastBrightness;
             this.AutoContrastBrightnessType = source.AutoContrastBrightnessType;
@@ -82,7 +82,7 @@ namespace Plugin.SEM.Autofunctions.ACB
             // not required in base-ACB, but helps to avoid over or under-exposure
             this.MaxSaturatedWhitePixelsPct = 0.001;
             this.MaxSaturatedBlackPixelsPct = 0.0005;
-            this.DwellTime = 1.2500000000000002E-07;
+            this.DwellTime = 125 * 1E-9;
         }
         #region public methods
         /// <inheritdoc />

@@ -213,7 +213,7 @@ namespace XTCopied
 
 			while (!results.WeAreAligned() && iteration++ < settings.MaxStigIterations)
 			{
-				double pr = ((double)iteration)/((double)settings.MaxStigIterations);
+				double pr = (double)iteration / settings.MaxStigIterations;
 				SetProgress((pr < 0.05) ? 0.05 : pr);
 				AbortIfRequested();
 
@@ -393,11 +393,11 @@ namespace XTCopied
 					fft_pix = (float)Math.Log(1 + fft_pix);
 					if (fft_pix < fft_min)
 					{
-						fft_min = (float)(fft_pix);
+						fft_min = fft_pix;
 					}
 					if (fft_pix > fft_max)
 					{
-						fft_max = (float)(fft_pix);
+						fft_max = fft_pix;
 					}
 				}
 
@@ -437,12 +437,9 @@ namespace XTCopied
 			SaveDiagnosticsImage(fftOverImg, iteration, "2OF_FFT");
 			SaveDiagnosticsImage(fftUnderImg, iteration, "2UF_FFT");
 
-			Img img_for_fourier1 = fftOverImg;
-			Img img_for_fourier2 = fftUnderImg;
-
 			FourierThresholdHelper.ThresholdData? data = FourierThresholdHelper.GetFourierThreshold((byte)settings.InitialFourierThreshold, 255,
 				settings.SwapAxes, settings.SwapXPolarity, settings.SwapYPolarity,
-				img_for_fourier1, img_for_fourier2);
+				fftOverImg, fftUnderImg);
 
 
 			if (!data.HasValue)
